@@ -78,7 +78,7 @@ namespace Kingdee.BOS.App.Data
                 while (reader.Read())
                 {
                     var row = new DynamicObject(rowType);
-                    for (var i = reader.FieldCount - 1; i >= 0; i--)
+                    for (var i = reader.FieldCount - 1; i >= 0; i--) // a name given twice keeps its first column
                     {
                         row[reader.GetName(i)] = reader.GetValue(i);
                     }
