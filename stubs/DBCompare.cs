@@ -245,6 +245,11 @@ namespace Kingdee.BOS.App.DBCompare.Business
         private static List<string[]> Columns(SqliteConnection connection, string table)
             => Query(connection, $"SELECT name, type, pk FROM pragma_table_info('{table.Replace("'", "''")}')");
 
+        private static string[] Find(List<string[]> columns, string name) => columns.FirstOrDefault(c => IgnoreCase.Equals(c[0], name));
+
+        /// <summary>The primary key's columns, in their order.</summary>
+        private static List<string> Key(List<string[]> columns) => columns.Where(c => c[2] != "0").OrderBy(c => int.Parse(c[2])).Select(c => c[0]).ToList();
+
         private TableReuslt CompareTable(SqliteConnection source, SqliteConnection dest, string name, Dictionary<string, bool> sourceTables, Dictionary<string, bool> destTables)
         {
             if (!sourceTables.ContainsKey(name) || !destTables.ContainsKey(name))
@@ -260,15 +265,14 @@ namespace Kingdee.BOS.App.DBCompare.Business
             var result = new TableReuslt { SourceTable = name, DestTable = name };
             var sourceColumns = Columns(source, name);
             var destColumns = Columns(dest, name);
-            Func<List<string[]>, string, string[]> find = (columns, column) => columns.FirstOrDefault(c => IgnoreCase.Equals(c[0], column));
 
             if (!option.FieldIgnore)
             {
                 var ignored = (option.IgnoreField ?? new List<TableInfo>()).Where(table => IgnoreCase.Equals(table.Name, name)).SelectMany(table => table.FieldList);
                 foreach (var column in sourceColumns.Concat(destColumns).Select(c => c[0]).Distinct(IgnoreCase).Except(ignored, IgnoreCase))
                 {
-                    var s = find(sourceColumns, column);
-                    var d = find(destColumns, column);
+                    var s = Find(sourceColumns, column);
+                    var d = Find(destColumns, column);
                     if (s == null || d == null || !IgnoreCase.Equals(s[1], d[1]) || (s[2] == "0") != (d[2] == "0"))
                     {
                         result.FieldDifferentLst.Add(new FieldReuslt
@@ -280,8 +284,8 @@ namespace Kingdee.BOS.App.DBCompare.Business
                 }
             }
 
-            var sourceKey = sourceColumns.Where(c => c[2] != "0").OrderBy(c => int.Parse(c[2])).Select(c => c[0]).ToList();
-            var destKey = destColumns.Where(c => c[2] != "0").OrderBy(c => int.Parse(c[2])).Select(c => c[0]).ToList();
+            var sourceKey = Key(sourceColumns);
+            var destKey = Key(destColumns);
             if (sourceTables[name] && destTables[name] && (sourceKey.Count == 0 || destKey.Count == 0))
             {
                 result.PkLost = "主键缺失";
@@ -301,7 +305,7 @@ namespace Kingdee.BOS.App.DBCompare.Business
             if (option.DetailCompare && sourceKey.Count > 0 && sourceKey.SequenceEqual(destKey, IgnoreCase) && !Listed(option.IgnoreDetail, name)
                 && (option.SpecialDetail == null || option.SpecialDetail.Count == 0 || Listed(option.SpecialDetail, name)))
             {
-                var columns = sourceColumns.Select(c => c[0]).Where(column => find(destColumns, column) != null).ToList();
+                var columns = sourceColumns.Select(c => c[0]).Where(column => Find(destColumns, column) != null).ToList();
                 var sourceRows = Rows(source, name, sourceKey, columns);
                 var destRows = Rows(dest, name, sourceKey, columns);
                 foreach (var key in sourceRows.Keys.Union(destRows.Keys).OrderBy(key => key, StringComparer.Ordinal))
@@ -315,7 +319,7 @@ namespace Kingdee.BOS.App.DBCompare.Business
                 }
             }
 
-            if (!option.MetaIgnore && option.MetaTables != null && option.MetaTables.Contains(name, IgnoreCase) && find(sourceColumns, "FID") != null && find(destColumns, "FID") != null)
+            if (!option.MetaIgnore && option.MetaTables != null && option.MetaTables.Contains(name, IgnoreCase) && Find(sourceColumns, "FID") != null && Find(destColumns, "FID") != null)
             {
                 var sourceMetas = Metas(source, name, sourceColumns);
                 var destMetas = Metas(dest, name, destColumns);
@@ -356,7 +360,7 @@ namespace Kingdee.BOS.App.DBCompare.Business
         /// <summary>FID, FVERSION and FKERNELXML ("" where the table lacks the column) of each row, by FID.</summary>
         private static Dictionary<string, string[]> Metas(SqliteConnection connection, string table, List<string[]> columns)
         {
-            Func<string, string> column = name => columns.Any(c => IgnoreCase.Equals(c[0], name)) ? $"IFNULL(CAST({name} AS TEXT),'')" : "''";
+            Func<string, string> column = name => Find(columns, name) != null ? $"IFNULL(CAST({name} AS TEXT),'')" : "''";
             return Query(connection, $"SELECT CAST(FID AS TEXT), {column("FVERSION")}, {column("FKERNELXML")} FROM {Quote(table)}")
                 .ToDictionary(row => row[0]);
         }
