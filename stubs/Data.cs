@@ -34,8 +34,8 @@ namespace Kingdee.BOS.App.Data
             command.CommandText = sql;
             foreach (var param in paramList ?? Enumerable.Empty<SqlParam>())
             {
-                // as SqlClient takes them: spaces around the name ignored, '@' optional
-                command.Parameters.Add(new SqliteParameter("@" + param.Name.Trim().TrimStart('@'), param.DbType) { Value = param.Value ?? DBNull.Value });
+                // as SqlClient takes them: '@' optional
+                command.Parameters.Add(new SqliteParameter("@" + param.Name.TrimStart('@'), param.DbType) { Value = param.Value ?? DBNull.Value });
             }
             return command;
         }

@@ -54,7 +54,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
 
             var sqlParam = new SqlParam[]
             {
-                 new SqlParam("@FLocalID ", System.Data.DbType.Int32,ctx.UserLocale.LCID)
+                 new SqlParam("@FLocalID", System.Data.DbType.Int32,ctx.UserLocale.LCID)
             };
             var collection = DBUtils.ExecuteDynamicObject(ctx, sqlMeta, null, null, System.Data.CommandType.Text, sqlParam);
 
