@@ -69,11 +69,11 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                     throw new KDBusinessException("CDPDBCompareServicePlugIn.AfterExecuteOperationTransaction", ResManager.LoadKDString("比较中或已完成的任务无法再启动，若需启动，请重置任务状态", "00215142000004951", SubSystemType.BOS, new object[0]));
                 }
                 //异步操作，启动比较线程
-                var ss = new CancellationTokenSource();
-                Task.Factory.StartNew(() => { StartCompare(cpctx, billno, ss); });
+                var cts = new CancellationTokenSource();
+                Task.Factory.StartNew(() => { StartCompare(cpctx, billno, cts); });
 
                 CommonInfo.cancelDic.Remove(billno);
-                CommonInfo.cancelDic.Add(billno, ss);
+                CommonInfo.cancelDic.Add(billno, cts);
 
             }
         }
@@ -110,13 +110,13 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                 #endregion
 
                 //删除记录
-                var deltesqls = new List<SqlObject>(){
+                var deletesqls = new List<SqlObject>(){
                            new SqlObject( "DELETE FROM T_BOS_DBCOMPARERETCOUNT WHERE FID IN( SELECT FID FROM T_BOS_DBCOMPARERETS WHERE FBILLNO=@FBILLNO)",new SqlParam("@FBILLNO",KDDbType.String, billno)),
                            new SqlObject( "DELETE FROM T_BOS_DBCOMPARERETDETAIL WHERE FID IN( SELECT FID FROM T_BOS_DBCOMPARERETS WHERE FBILLNO=@FBILLNO)",new SqlParam("@FBILLNO",KDDbType.String, billno)),
                            new SqlObject( "DELETE FROM T_BOS_DBCOMPARERETMETA WHERE FID IN( SELECT FID FROM T_BOS_DBCOMPARERETS WHERE FBILLNO=@FBILLNO)",new SqlParam("@FBILLNO",KDDbType.String, billno)),
                            new SqlObject( "DELETE FROM T_BOS_DBCOMPARESTRUCT WHERE FID IN( SELECT FID FROM T_BOS_DBCOMPARERETS WHERE FBILLNO=@FBILLNO)",new SqlParam("@FBILLNO",KDDbType.String, billno))
                     };
-                DBUtils.ExecuteBatch(this.Context, deltesqls);
+                DBUtils.ExecuteBatch(this.Context, deletesqls);
                 DBUtils.Execute(this.Context, $@"DELETE FROM T_BOS_DBCOMPARERETS WHERE FBILLNO=@FBILLNO", new SqlParam("@FBILLNO", KDDbType.String, billno));
 
 
@@ -191,15 +191,15 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                             }
                         }
                         //数据量差异
-                        foreach (var dataifo in item.DataDifferentLst)
+                        foreach (var datainfo in item.DataDifferentLst)
                         {
                             var dataID = ServiceFactory.GetDBService(this.Context).GetSequenceInt64(this.Context, "T_BOS_DBCOMPARERETCOUNT", 1).First();
                             var dataparasResult = new List<SqlParam>();
                             dataparasResult.Add(new SqlParam("@FID", KDDbType.Int64, fid));
                             dataparasResult.Add(new SqlParam("@FEntryID", KDDbType.Int32, dataID));
                             dataparasResult.Add(new SqlParam("@FTBNAME", KDDbType.String, string.IsNullOrEmpty(item.SourceTable) && !item.SourceTable.Contains("缺失") ? item.DestTable : item.SourceTable));
-                            dataparasResult.Add(new SqlParam("@FSRCTBCOUNT", KDDbType.Int32, dataifo.SourceCount));
-                            dataparasResult.Add(new SqlParam("@FUPTBCOUNT", KDDbType.Int32, dataifo.DestCount));
+                            dataparasResult.Add(new SqlParam("@FSRCTBCOUNT", KDDbType.Int32, datainfo.SourceCount));
+                            dataparasResult.Add(new SqlParam("@FUPTBCOUNT", KDDbType.Int32, datainfo.DestCount));
                             var sqlData = "INSERT INTO T_BOS_DBCOMPARERETCOUNT (FID,FEntryID,FTBNAME,FSRCTBCOUNT,FUPTBCOUNT) VALUES(@FID,@FEntryID,@FTBNAME,@FSRCTBCOUNT,@FUPTBCOUNT)";
                             resultlst.Add(new SqlObject(sqlData, dataparasResult));
                             if (resultlst.Count > 1000)
@@ -211,16 +211,16 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
 
 
                         //数据比较
-                        foreach (var datail in item.DataDetailDiffentLst)
+                        foreach (var detail in item.DataDetailDiffentLst)
                         {
                             var dataID = ServiceFactory.GetDBService(this.Context).GetSequenceInt64(this.Context, "T_BOS_DBCOMPARERETDETAIL", 1).First();
                             var dataparasResult = new List<SqlParam>();
                             dataparasResult.Add(new SqlParam("@FID", KDDbType.Int64, fid));
                             dataparasResult.Add(new SqlParam("@FEntryID", KDDbType.Int64, dataID));
-                            dataparasResult.Add(new SqlParam("@FSRCKEY", KDDbType.String, datail.SourceKey ?? ""));
-                            dataparasResult.Add(new SqlParam("@FSRCFIELD", KDDbType.String, datail.SourceValue ?? ""));
-                            dataparasResult.Add(new SqlParam("@FUPKEY", KDDbType.String, datail.DestKey ?? ""));
-                            dataparasResult.Add(new SqlParam("@FUPFIELD", KDDbType.String, datail.DestValue ?? ""));
+                            dataparasResult.Add(new SqlParam("@FSRCKEY", KDDbType.String, detail.SourceKey ?? ""));
+                            dataparasResult.Add(new SqlParam("@FSRCFIELD", KDDbType.String, detail.SourceValue ?? ""));
+                            dataparasResult.Add(new SqlParam("@FUPKEY", KDDbType.String, detail.DestKey ?? ""));
+                            dataparasResult.Add(new SqlParam("@FUPFIELD", KDDbType.String, detail.DestValue ?? ""));
                             var sqlData = "INSERT INTO T_BOS_DBCOMPARERETDETAIL (FID,FEntryID,FSRCKEY,FSRCFIELD,FUPKEY,FUPFIELD) VALUES (@FID,@FEntryID,@FSRCKEY,@FSRCFIELD,@FUPKEY,@FUPFIELD)";
                             resultlst.Add(new SqlObject(sqlData, dataparasResult));
                             if (resultlst.Count > 1000)
@@ -275,7 +275,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                     }
                 }
                 #region 比较成功
-                var updateparsersult = new SqlParam[] {
+                var updateparamresult = new SqlParam[] {
                      new SqlParam("@FSTATUS",KDDbType.String,"4")
                     ,new SqlParam("@FISDIFF",KDDbType.String,listResult.Count>0?"1":"0")
                     ,new SqlParam("@FDIFFTOTAL",KDDbType.Int32,listResult.Count)
@@ -284,7 +284,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                     ,new SqlParam("@FBILLNO",KDDbType.String,billno)
                 };
                 var updatesqlResult = $@"UPDATE T_BOS_DBCOMPARE SET FSTATUS=@FSTATUS ,FISDIFF=@FISDIFF,FDIFFTOTAL=@FDIFFTOTAL,FENDDATE=@FENDDATE,FREMARKS=@FREMARKS WHERE FBILLNO=@FBILLNO";
-                DBUtils.Execute(this.Context, updatesqlResult, updateparsersult);
+                DBUtils.Execute(this.Context, updatesqlResult, updateparamresult);
                 #endregion
                 SetProcessinfo(100, ResManager.LoadKDString("数据比较完成", "00215142000004957", SubSystemType.BOS, new object[0]), "", billno);
 
@@ -300,7 +300,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                 {
                     Logger.Error("CDPDBCompareServicePlugIn.AfterExecuteOperationTransaction", ResManager.LoadKDString("数据中心比较异常", "00215142000005443", SubSystemType.BOS, new object[0]), ex);
                     #region 比较异常
-                    var updateparsersultErr = new SqlParam[] {
+                    var updateparamresultErr = new SqlParam[] {
                      new SqlParam("@FSTATUS",KDDbType.String,"3")
                     ,new SqlParam("@FISDIFF",KDDbType.String,"0")
                     ,new SqlParam("@FDIFFTOTAL",KDDbType.Int32,0)
@@ -309,7 +309,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                     ,new SqlParam("@FBILLNO",KDDbType.String,billno)
                 };
                     var updatesqlErr = $@"UPDATE T_BOS_DBCOMPARE SET FSTATUS=@FSTATUS ,FISDIFF=@FISDIFF,FDIFFTOTAL=@FDIFFTOTAL,FENDDATE=@FENDDATE,FREMARKS=@FREMARKS WHERE FBILLNO=@FBILLNO";
-                    DBUtils.Execute(this.Context, updatesqlErr, updateparsersultErr);
+                    DBUtils.Execute(this.Context, updatesqlErr, updateparamresultErr);
                     #endregion
 
                 }
@@ -341,14 +341,14 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                 return;
             }
             var sqlignorfield = $"SELECT * FROM  T_BOS_DBCOMPAREIGTB AS TBIGTB WHERE   FID=@FID";
-            var sqlignorTB = $"SELECT * FROM  T_BOS_DBCOMPARESPTB AS TBSPTB WHERE   FID=@FID";
+            var sqlSpecialTB = $"SELECT * FROM  T_BOS_DBCOMPARESPTB AS TBSPTB WHERE   FID=@FID";
             var sqlignorDT = $"SELECT * FROM T_BOS_DBCOMPAREIGDT AS TBIGDET WHERE FID=@FID";
-            var sqlSpecialTB = $"SELECT * FROM T_BOS_DBCOMPARESPDT AS TBSPDET WHERE FID=@FID";
+            var sqlSpecialDT = $"SELECT * FROM T_BOS_DBCOMPARESPDT AS TBSPDET WHERE FID=@FID";
 
             var dtignore_tbfield = DBUtils.ExecuteDynamicObject(Context, sqlignorfield, null, null, System.Data.CommandType.Text, new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(fid)));
-            var dtSpecial_TBField = DBUtils.ExecuteDynamicObject(Context, sqlignorTB, null, null, System.Data.CommandType.Text, new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(fid)));
+            var dtSpecial_TBField = DBUtils.ExecuteDynamicObject(Context, sqlSpecialTB, null, null, System.Data.CommandType.Text, new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(fid)));
             var dtignore_dt = DBUtils.ExecuteDynamicObject(Context, sqlignorDT, null, null, System.Data.CommandType.Text, new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(fid)));
-            var dtSpecial_DT = DBUtils.ExecuteDynamicObject(Context, sqlSpecialTB, null, null, System.Data.CommandType.Text, new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(fid)));
+            var dtSpecial_DT = DBUtils.ExecuteDynamicObject(Context, sqlSpecialDT, null, null, System.Data.CommandType.Text, new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(fid)));
 
 
 
@@ -374,10 +374,10 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                 {
                     if (!string.IsNullOrEmpty(item["FIGFIELDNAME"].ToString().Trim()))
                     {
-                        var exitsitems = cpctx.CompareOption.IgnoreField.FirstOrDefault(itemexsit => itemexsit.Name == item["FIGTBNAME"].ToString().Trim());
-                        if (exitsitems != null)
+                        var existitem = cpctx.CompareOption.IgnoreField.FirstOrDefault(itemexist => itemexist.Name == item["FIGTBNAME"].ToString().Trim());
+                        if (existitem != null)
                         {
-                            exitsitems.FieldList.Add(item["FIGFIELDNAME"].ToString().Trim());
+                            existitem.FieldList.Add(item["FIGFIELDNAME"].ToString().Trim());
                             return null;
                         }
 
@@ -393,8 +393,8 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                 if (!string.IsNullOrEmpty(item["FIGTBNAME"].ToString().Trim()) && string.IsNullOrEmpty(item["FIGFIELDNAME"].ToString().Trim()))
                 {
 
-                    var exitsitems = cpctx.CompareOption.IgnoreTable.FirstOrDefault(itemexsit => itemexsit.Name == item["FIGTBNAME"].ToString().Trim());
-                    if (exitsitems != null)
+                    var existitem = cpctx.CompareOption.IgnoreTable.FirstOrDefault(itemexist => itemexist.Name == item["FIGTBNAME"].ToString().Trim());
+                    if (existitem != null)
                     {
                         return null;
                     }
@@ -448,7 +448,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
         /// 格式化数据库方案
         /// </summary>
         /// <param name="dcinfo"></param>
-        public DBCompareSheme FomatDBSheme(AbstarctDataCenterInfo dcinfo, int a = 0)
+        public DBCompareSheme FomatDBSheme(AbstarctDataCenterInfo dcinfo, int dbSource = 0)
         {
             DBCompareSheme sheme = new Kingdee.BOS.App.DBCompare.Model.DBCompareSheme();
             if (dcinfo != null)
@@ -456,7 +456,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                 sheme.ID = dcinfo.DataCenterID;
                 sheme.DBType = dcinfo.DatabaseType;
                 sheme.Name = dcinfo.DataCenterName.ToString();
-                sheme.DBSource = a;
+                sheme.DBSource = dbSource;
                 sheme.ServerName = dcinfo.ServerInstance;
                 sheme.DBName = dcinfo.User;
                 sheme.Psw = dcinfo.Password;

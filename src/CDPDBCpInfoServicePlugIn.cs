@@ -24,10 +24,10 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                 DBUtils.Execute(this.Context, sql, new SqlParam[] { new SqlParam("@FBILLNO", KDDbType.String, billNo) });
                 if(CommonInfo.cancelDic.Count(q => q.Key == billNo) >0) 
                 {
-                    var task = CommonInfo.cancelDic.FirstOrDefault(q => q.Key == billNo).Value;
-                    if (task != null)
+                    var cts = CommonInfo.cancelDic.FirstOrDefault(q => q.Key == billNo).Value;
+                    if (cts != null)
                     {
-                        task.Cancel();
+                        cts.Cancel();
                     }
                 }
             }

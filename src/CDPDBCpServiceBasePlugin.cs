@@ -70,11 +70,11 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                 {
                     throw new KDBusinessException("CDPDBCompareServicePlugIn.AfterExecuteOperationTransaction", ResManager.LoadKDString("比较中或已完成的任务无法再启动，若需启动，请重置任务状态", "00215142000004951", SubSystemType.BOS));
                 }
-                CancellationTokenSource cs = new CancellationTokenSource();
-                Task.Factory.StartNew(() => StartCompare(cpctx, billno, cs));
+                CancellationTokenSource cts = new CancellationTokenSource();
+                Task.Factory.StartNew(() => StartCompare(cpctx, billno, cts));
 
                 CommonInfo.cancelDic.Remove(billno);
-                CommonInfo.cancelDic.Add(billno, cs);
+                CommonInfo.cancelDic.Add(billno, cts);
             }
         }
 
@@ -119,11 +119,11 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                 var sql = string.Format("UPDATE T_BOS_DBCOMPARE SET FSTATUS=@FSTATUS,FSTARTDATE=@FSTARTDATE,FDIFFTOTAL=@FDIFFTOTAL,FISDIFF=@FISDIFF WHERE FBILLNO=@FBILLNO");
                 DBUtils.Execute(base.Context, sql, sqlparams: sqlparam);
                 //清空数据
-                List<SqlObject> clesql = new List<SqlObject>() { new SqlObject("DELETE FROM T_BOS_DBCOMPARERETCOUNT WHERE FID IN( SELECT FID FROM T_BOS_DBCOMPARERETS WHERE FBILLNO=@FBILLNO)", new SqlParam("@FBILLNO", KDDbType.String, billno)),
+                List<SqlObject> clearsqls = new List<SqlObject>() { new SqlObject("DELETE FROM T_BOS_DBCOMPARERETCOUNT WHERE FID IN( SELECT FID FROM T_BOS_DBCOMPARERETS WHERE FBILLNO=@FBILLNO)", new SqlParam("@FBILLNO", KDDbType.String, billno)),
                                                                 new SqlObject("DELETE FROM T_BOS_DBCOMPARERETDETAIL WHERE FID IN( SELECT FID FROM T_BOS_DBCOMPARERETS WHERE FBILLNO=@FBILLNO)", new SqlParam("@FBILLNO", KDDbType.String, billno)),
                                                                 new SqlObject("DELETE FROM T_BOS_DBCOMPARERETMETA WHERE FID IN( SELECT FID FROM T_BOS_DBCOMPARERETS WHERE FBILLNO=@FBILLNO)", new SqlParam("@FBILLNO", KDDbType.String, billno)),
                                                                 new SqlObject("DELETE FROM T_BOS_DBCOMPARESTRUCT WHERE FID IN( SELECT FID FROM T_BOS_DBCOMPARERETS WHERE FBILLNO=@FBILLNO)", new SqlParam("@FBILLNO", KDDbType.String, billno))};
-                DBUtils.ExecuteBatch(base.Context, clesql);
+                DBUtils.ExecuteBatch(base.Context, clearsqls);
                 DBUtils.Execute(base.Context, "DELETE FROM T_BOS_DBCOMPARERETS WHERE FBILLNO=@FBILLNO", new SqlParam("@FBILLNO", KDDbType.String, billno));
                 var checkservice = new DBItemsCompare(cpctx);
 
@@ -143,7 +143,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                     var sqlobjs = new List<SqlObject>();
                     try
                     {
-                        var rootguid = ServiceFactory.GetDBService(base.Context).GetSequenceInt64(base.Context, "T_BOS_DBCOMPARERETS", 1).First();
+                        var rootid = ServiceFactory.GetDBService(base.Context).GetSequenceInt64(base.Context, "T_BOS_DBCOMPARERETS", 1).First();
                         var sqlparams = new List<SqlParam>();
                         var tblost = "1";
                         if (item.SourceTable.Contains("缺失"))
@@ -163,15 +163,15 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                         {
                             tbname = tbname.Substring(0, tbname.IndexOf("("));
                         }
-                        sqlparams.Add(new SqlParam("@FID", KDDbType.String, rootguid));
+                        sqlparams.Add(new SqlParam("@FID", KDDbType.String, rootid));
                         sqlparams.Add(new SqlParam("@FBILLNO", KDDbType.String, billno));
                         sqlparams.Add(new SqlParam("@FTABLENAME", KDDbType.String, tbname));
                         sqlparams.Add(new SqlParam("@FISDETAILDIFF", KDDbType.String, cpctx.CompareOption.DetailCompare ? (item.DataDetailDiffentLst.Count > 0 ? "1" : "0") : "2"));
-                        var newobject = cpctx.tableCompareResults.FirstOrDefault(tbresult => tbresult.TableName.Equals(tbname, StringComparison.OrdinalIgnoreCase));
+                        var tableresult = cpctx.tableCompareResults.FirstOrDefault(tbresult => tbresult.TableName.Equals(tbname, StringComparison.OrdinalIgnoreCase));
                         var misstype = 0;
-                        if (newobject != null)
+                        if (tableresult != null)
                         {
-                            misstype = (int)newobject.MissType;
+                            misstype = (int)tableresult.MissType;
 
                             if (misstype == 2)
                             {
@@ -197,7 +197,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                             {
                                 var rootentryid = ServiceFactory.GetDBService(base.Context).GetSequenceInt64(base.Context, "T_BOS_DBCOMPARESTRUCT", 1).First();
                                 var sqlparams1 = new List<SqlParam>();
-                                sqlparams1.Add(new SqlParam("@FID", KDDbType.String, rootguid));
+                                sqlparams1.Add(new SqlParam("@FID", KDDbType.String, rootid));
                                 sqlparams1.Add(new SqlParam("@FEntryID", KDDbType.String, rootentryid));
                                 sqlparams1.Add(new SqlParam("@FSRCNAME", KDDbType.String, field.SourceName ?? ""));
                                 sqlparams1.Add(new SqlParam("@FSRCFPROP", KDDbType.String, field.SouceValue ?? ""));
@@ -220,7 +220,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                             {
                                 var rootentryid = ServiceFactory.GetDBService(base.Context).GetSequenceInt64(base.Context, "T_BOS_DBCOMPARERETCOUNT", 1).First();
                                 var sqlparams1 = new List<SqlParam>();
-                                sqlparams1.Add(new SqlParam("@FID", KDDbType.String, rootguid));
+                                sqlparams1.Add(new SqlParam("@FID", KDDbType.String, rootid));
                                 sqlparams1.Add(new SqlParam("@FEntryID", KDDbType.String, rootentryid));
                                 sqlparams1.Add(new SqlParam("@FTBNAME", KDDbType.String, string.IsNullOrEmpty(item.SourceTable) && !item.SourceTable.Contains("缺失") ? item.DestTable : item.SourceTable));
                                 sqlparams1.Add(new SqlParam("@FSRCTBCOUNT", KDDbType.String, count.SourceCount));
@@ -240,7 +240,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                             {
                                 var rootentryid = ServiceFactory.GetDBService(base.Context).GetSequenceInt64(base.Context, "T_BOS_DBCOMPARERETDETAIL", 1).First();
                                 var sqlparams1 = new List<SqlParam>();
-                                sqlparams1.Add(new SqlParam("@FID", KDDbType.String, rootguid));
+                                sqlparams1.Add(new SqlParam("@FID", KDDbType.String, rootid));
                                 sqlparams1.Add(new SqlParam("@FEntryID", KDDbType.String, rootentryid));
                                 sqlparams1.Add(new SqlParam("@FSRCKEY", KDDbType.String, detail.SourceKey ?? ""));
                                 sqlparams1.Add(new SqlParam("@FSRCFIELD", KDDbType.String, detail.SourceValue ?? ""));
@@ -261,7 +261,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                             {
                                 var rootentryid = ServiceFactory.GetDBService(base.Context).GetSequenceInt64(base.Context, "T_BOS_DBCOMPARERETMETA", 1).First();
                                 var sqlparams1 = new List<SqlParam>();
-                                sqlparams1.Add(new SqlParam("FID", KDDbType.String, rootguid));
+                                sqlparams1.Add(new SqlParam("FID", KDDbType.String, rootid));
                                 sqlparams1.Add(new SqlParam("FEntryID", KDDbType.String, rootentryid));
                                 sqlparams1.Add(new SqlParam("FSRCUNICODE", KDDbType.String, meta.SourceKey ?? ""));
                                 sqlparams1.Add(new SqlParam("FSRCVERSION", KDDbType.String, meta.SourceVersion ?? ""));
@@ -334,8 +334,8 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
 
         public void FormateCpOption(CompareContext cpctx, string billno)
         {
-            var fstatussql = string.Format("SELECT * FROM T_BOS_DBCOMPARE TBOPTION  WHERE FBILLNO=@FBILLNO");
-            var data = DBUtils.ExecuteDynamicObject(base.Context, fstatussql, paramList: new SqlParam[] { new SqlParam("@FBILLNO", KDDbType.String, billno) }).FirstOrDefault();
+            var optionsql = string.Format("SELECT * FROM T_BOS_DBCOMPARE TBOPTION  WHERE FBILLNO=@FBILLNO");
+            var data = DBUtils.ExecuteDynamicObject(base.Context, optionsql, paramList: new SqlParam[] { new SqlParam("@FBILLNO", KDDbType.String, billno) }).FirstOrDefault();
             if (data == null)
             {
                 return;
@@ -382,7 +382,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                                                         select new TableInfo { Name = string.IsNullOrEmpty(item["FSPDTTB"].ToString().Trim()) ? null : item["FSPDTTB"].ToString().Trim(), FieldList = new List<string>() }).Where(x => x.Name != null).ToList());
 
         }
-        public DBCompareSheme FomatDBSheme(AbstarctDataCenterInfo dcinfo, int a = 0)
+        public DBCompareSheme FomatDBSheme(AbstarctDataCenterInfo dcinfo, int dbSource = 0)
         {
             DBCompareSheme sheme = new DBCompareSheme();
             if (dcinfo != null)
@@ -391,7 +391,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                 sheme.ID = dcinfo.DataCenterID;
                 sheme.DBType = dcinfo.DatabaseType;
                 sheme.Name = dcinfo.DataCenterName.ToString();
-                sheme.DBSource = a;
+                sheme.DBSource = dbSource;
                 sheme.ServerName = dcinfo.ServerInstance;
                 sheme.DBName = dcinfo.User;
                 sheme.Psw = dcinfo.Password;

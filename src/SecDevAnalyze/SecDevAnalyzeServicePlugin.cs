@@ -13,7 +13,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
     public class SecDevAnalyzeServicePlugin: IGetSecDevAnalyzeService
     {
 
-        private const int URLID_FAULT_VALUE = 0;
+        private const int URLID_DEFAULT_VALUE = 0;
 
         public static string AnMetaDTName
         {
@@ -60,7 +60,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
 
             //获取urlID
             string sqlUrlID = "select MAX(FURLID) AS MaxUrlID from T_BOS_DIFFANALYZEMETA";
-            long maxUrlID = DBUtils.ExecuteScalar<Int64>(ctx, sqlUrlID, URLID_FAULT_VALUE) + 1;
+            long maxUrlID = DBUtils.ExecuteScalar<Int64>(ctx, sqlUrlID, URLID_DEFAULT_VALUE) + 1;
             if(collection.Count > 0)
             {
                 for(int index = 0;index< collection.Count; index++)
