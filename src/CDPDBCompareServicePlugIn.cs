@@ -128,8 +128,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                     throw new Exception(cpctx.ProcessInfo);
                 }
                 //取消任务判断
-                CancellationToken token = canceltokenSource.Token;
-                token.ThrowIfCancellationRequested();
+                canceltokenSource.Token.ThrowIfCancellationRequested();
 
                 foreach (var item in listResult)
                 {
@@ -408,7 +407,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                 dtSpecial_TBField.Select(
                 item =>
                 {
-                    if (!string.IsNullOrEmpty(item["FSPNAME"].ToString().Trim().Trim()))
+                    if (!string.IsNullOrEmpty(item["FSPNAME"].ToString().Trim()))
                     {
                         return new TableInfo() { Name = item["FSPNAME"].ToString().Trim(), FieldList = new List<string>() };
                     }

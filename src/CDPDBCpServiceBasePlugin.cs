@@ -134,8 +134,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
                 {
                     throw new Exception(cpctx.ProcessInfo);
                 }
-                CancellationToken ct = canceltokenSource.Token;
-                ct.ThrowIfCancellationRequested();
+                canceltokenSource.Token.ThrowIfCancellationRequested();
                 //插入比较结果
                 foreach (TableReuslt item in result)
                 {
@@ -375,7 +374,7 @@ namespace Kingdee.BOS.CDP.ServicePlugIn
             cpctx.CompareOption.IgnoreTable.AddRange((from item in igtbdata
                                                       select new TableInfo { Name = string.IsNullOrEmpty(item["FIGTBNAME"].ToString().Trim()) || !string.IsNullOrEmpty(item["FIGFIELDNAME"].ToString().Trim()) ? null : item["FIGTBNAME"].ToString().Trim(), FieldList = new List<string>() }).Where(x => !string.IsNullOrEmpty(x.Name)).GroupBy(x => x.Name).Select(group => group.First()).ToList());
             cpctx.CompareOption.SpecialTables.AddRange((from item in sptbdata
-                                                        select new TableInfo { Name = string.IsNullOrEmpty(item["FSPNAME"].ToString().Trim().Trim()) ? null : item["FSPNAME"].ToString().Trim(), FieldList = new List<string>() }).Where(x => x.Name != null).ToList());
+                                                        select new TableInfo { Name = string.IsNullOrEmpty(item["FSPNAME"].ToString().Trim()) ? null : item["FSPNAME"].ToString().Trim(), FieldList = new List<string>() }).Where(x => x.Name != null).ToList());
             cpctx.CompareOption.IgnoreDetail.AddRange((from item in igdetdata
                                                        select new TableInfo { Name = string.IsNullOrEmpty(item["FIGTNAME"].ToString().Trim()) ? null : item["FIGTNAME"].ToString().Trim(), FieldList = new List<string>() }).Where(x => x.Name != null).ToList());
             cpctx.CompareOption.SpecialDetail.AddRange((from item in spdetdata
